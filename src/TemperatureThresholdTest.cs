@@ -30,6 +30,7 @@ namespace Utilities
         public (List<(IThermal thermal, TemperatureInfo? temperatureInfo)> thermalStats, bool TemperatureThresholdStatus) CheckTemperatureThreshold(List<IThermal> thermals, int temperatureThreshold)
         {
             List<(IThermal thermal, TemperatureInfo? temperatureInfo)> thermalStats = new();
+            TemperatureThresholdStatus = false;
 
             foreach (var thermal in thermals)
             {

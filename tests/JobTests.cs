@@ -111,6 +111,7 @@ public class TemperatureThresholdTestTests
         var thermals = test.GetThermals();
         Assert.Equal([ThermalType.CPU, ThermalType.SKIN, ThermalType.INLET, ThermalType.KBD], thermals.Select(t => t.Type));
         Assert.True(test.CheckTemperatureThreshold(thermals, 80).TemperatureThresholdStatus);
+        Assert.False(test.CheckTemperatureThreshold(thermals, 81).TemperatureThresholdStatus);
     }
 
     [Fact]
