@@ -18,7 +18,7 @@ public class Logging
         try
         {
             LogFormat = DateTime.Now.ToString("yyyyMMddHHmmss");
-            StreamWriter Writer = new StreamWriter(LogPath ?? "", true);
+            using StreamWriter Writer = new StreamWriter(LogPath ?? "", true);
             if (EnableTS)
             {
                 Writer.WriteLine(LogFormat + "\t" + ErrMsg);
