@@ -1,5 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
+using System.Runtime.InteropServices;
 using Utilities;
 
 namespace Utilities
@@ -155,9 +156,43 @@ namespace Utilities
 
     public class FileHelper
     {
+        static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+        const uint WTD_UI_NONE = 2;
+        const uint WTD_CHOICE_FILE = 1;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
         /// <summary>
-        /// True only when the signer certificate's SHA-1 thumbprint equals a listed entry; a file
-        /// with no certificate throws from the constructor.
+        /// True only when the file's signature verifies and its signer certificate's SHA-1
+        /// thumbprint equals a listed entry; a file with no certificate throws from the constructor.
         /// </summary>
         public static bool IsTorritixTrustedBinary(string filePath)
         {
@@ -166,6 +201,19 @@ namespace Utilities
             {
                 X509Certificate2 cert = new X509Certificate2(filePath);
                 byte[] certHash = cert.GetCertHash();
+
+                // The certificate alone proves nothing: it is the same in an altered file or copied
+                // into another one, so the signature over the file must verify too.
+                var fileInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = filePath };
+                IntPtr pFile = Marshal.AllocHGlobal((int)fileInfo.cbStruct);
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                var trustData = new WINTRUST_DATA { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = WTD_UI_NONE, dwUnionChoice = WTD_CHOICE_FILE, pFile = pFile };
+                Guid action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+                int trust = WinVerifyTrust(IntPtr.Zero, ref action, ref trustData);
+                Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(pFile);
+                if (trust != 0)
+                    return false;
 
                 // Byte-wise comparison; with no entries listed, every file returns false.
                 foreach (var ValidCertificateHash in Constants.ValidCertificateHashes)
