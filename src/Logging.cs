@@ -7,7 +7,7 @@ namespace Utilities;
 public class Logging
 {
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-    private static string LogFormat;
+    private static string LogTimestamp;
 
     /// <summary>
     /// Appends one line per call, opening and closing the file each time; failures go to the event
@@ -17,11 +17,11 @@ public class Logging
     {
         try
         {
-            LogFormat = DateTime.Now.ToString("yyyyMMddHHmmss");
+            LogTimestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
             using StreamWriter Writer = new StreamWriter(LogPath ?? "", true);
             if (EnableTS)
             {
-                Writer.WriteLine(LogFormat + "\t" + ErrMsg);
+                Writer.WriteLine(LogTimestamp + "\t" + ErrMsg);
             }
             else
             {
