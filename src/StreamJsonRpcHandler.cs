@@ -18,7 +18,7 @@ namespace Utilities;
 public static class StreamJsonRpcHandler
 {
     static readonly Guid _iDiagsClientId = new Guid("ACD4F2F9-019F-4954-BE2B-4D5465D709F6");
-    static readonly string _iDiagclient1Name = "iDiagSubAgentClient";
+    static readonly string _iDiagsClientName = "iDiagSubAgentClient";
     static JsonRpcClientManagement _clientManagement;
     static uiEngineServerInterfaces _uiInterfaceProxy;
     /// <summary>
@@ -33,18 +33,18 @@ public static class StreamJsonRpcHandler
         try
         {
             TraceSource trace = new TraceSource("iDiagSubAgent", SourceLevels.Error);
-            string _pipeName = "iDiagsUIEnginePipe";
+            string pipeName = "iDiagsUIEnginePipe";
             IFileSigningVerifier processVerifier = PipeSecuritySettings.CreateProcessVerifier_CertIgnore();
             PipeSecurity AdminPipeSecurity = PipeSecuritySettings.CreateElevatedPipeSecurity();
             NamedPipeTransportSecurity security = NamedPipeTransportSecurity.VerifyTechHubServer;
             PipeSecuritySettings clientPipeSecuritySettings = new PipeSecuritySettings(processVerifier, AdminPipeSecurity, security);
-            PipeClient pipeClient = new PipeClient(_pipeName, clientPipeSecuritySettings, trace);
+            PipeClient pipeClient = new PipeClient(pipeName, clientPipeSecuritySettings, trace);
 
-            _clientManagement = new JsonRpcClientManagement(_iDiagsClientId, _iDiagclient1Name, pipeClient, trace);
+            _clientManagement = new JsonRpcClientManagement(_iDiagsClientId, _iDiagsClientName, pipeClient, trace);
             // Handlers are attached before Start so a publication raised during start-up is not
             // missed.
             _clientManagement.InterfacePublishedEvent += ClientManagementInterfacePublishedEvent;
-            _clientManagement.RpcDisconnectedEvent += ClientManagementRpcDisconnectedEvent; ;
+            _clientManagement.RpcDisconnectedEvent += ClientManagementRpcDisconnectedEvent;
 
             _clientManagement.Start();
 
