@@ -132,19 +132,19 @@ namespace Utilities
                     // Read straight after the failed call, before any other call can overwrite the
                     // last Win32 error.
                     int error = System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error();
-                    string strFile = "Unable to check file attributes for potential symbolic link " + fileInfo.FullName;
+                    string message = "Unable to check file attributes for potential symbolic link " + fileInfo.FullName;
                     // A zero low word means no usable Win32 code, so no inner exception is
                     // attached.
                     if ((error & (0x0000FFFF)) != 0)
                     {
                         // Convert the HRESULT to a friendly COM exception 
-                        throw new System.IO.IOException(strFile, System.Runtime.InteropServices.Marshal.GetExceptionForHR(error));
+                        throw new System.IO.IOException(message, System.Runtime.InteropServices.Marshal.GetExceptionForHR(error));
 
                     }
                     else
                     {
                         // Fall back to a generic IOException
-                        throw new System.IO.IOException(strFile);
+                        throw new System.IO.IOException(message);
                     }
                 }
             }
